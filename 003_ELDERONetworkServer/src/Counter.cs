@@ -1,0 +1,21 @@
+using System.Threading;
+
+namespace ELDERO.Network.Server
+{
+    class Counter
+    {
+        public long sum;
+        public long count;
+
+        public double average
+        {
+            get
+            {
+                long sum = Interlocked.Exchange(ref this.sum, 0L);
+                long count = Interlocked.Exchange(ref this.count, 0L);
+
+                return count > 0 ? (double)sum / (double)count : 0.0;
+            }
+        }
+    }
+}

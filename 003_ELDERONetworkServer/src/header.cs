@@ -1,0 +1,6 @@
+using System.Collections.Concurrent;
+using System.Net.Sockets;
+
+namespace ELDERO.Network.Server
+{
+}
