@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Collections.Generic;
 using System.Linq;
-using SharpCompress.Archive;
+using SharpCompress.Archives;
 using SharpCompress.Common;
 using System.Drawing;
 using System.IO.Compression;
@@ -355,7 +355,7 @@ namespace ELDERO.Network.Server
 
 					foreach (var entry in archive.Entries)
 					{
-						string path = entry.FilePath;
+						string path = entry.Key;
 
 						//Remove folder from list
 						if (zippedFileName.Length > 0)
@@ -570,7 +570,7 @@ namespace ELDERO.Network.Server
 				// the requested inner path.
 				foreach (var entry in archive.Entries)
 				{
-					string path = entry.FilePath.Replace('\\', '/').TrimStart('/');
+					string path = entry.Key.Replace('\\', '/').TrimStart('/');
 
 					if (path == zippedFileName)
 					{
@@ -672,7 +672,7 @@ namespace ELDERO.Network.Server
 				{
 					if (entry.IsDirectory) continue;
 
-					string filePath = entry.FilePath.Replace('\\', '/').TrimStart('/');
+					string filePath = entry.Key.Replace('\\', '/').TrimStart('/');
 						
 					//Remove folder from list
 					if (zippedFileName.Length > 0)
@@ -709,7 +709,7 @@ namespace ELDERO.Network.Server
 					if (entry.IsDirectory)
 						continue;
 
-					var filePath = entry.FilePath;
+					var filePath = entry.Key;
 					if (IsImageFile(filePath))
 					{
 						using (var ms = new MemoryStream((int)entry.Size))

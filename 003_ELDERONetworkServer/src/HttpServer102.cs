@@ -308,7 +308,7 @@ namespace ELDERO.Network.Server
             var serverSocket = e.AcceptSocket;
             if (e.SocketError != SocketError.Success)
             {
-                serverSocket.Close();
+                serverSocket?.Close();
                 PostAccept(e);
                 return;
             }
