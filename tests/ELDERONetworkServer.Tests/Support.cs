@@ -17,7 +17,7 @@ using Xunit;
 
 namespace ELDERONetworkServer.Tests
 {
-    public static class Support
+    static class Support
     {
         // UPnP discovery starts here, outside the tests, whose end xunit would otherwise hold
         // until discovery's own async work ends.
@@ -122,7 +122,7 @@ namespace ELDERONetworkServer.Tests
     }
 
     // An AirComixServer started on a free port, sharing a new Root folder.
-    public sealed class Running : IDisposable
+    sealed class Running : IDisposable
     {
         public readonly AirComixServer Server;
         public readonly string Root = Support.SharedFolder();
