@@ -9,12 +9,16 @@ namespace ELDERO.Network.Server
 
         public double average
         {
+            // Taken under the lock that Accumulate holds, so the sum and the count come from the same values.
             get
             {
-                long sum = Interlocked.Exchange(ref this.sum, 0L);
-                long count = Interlocked.Exchange(ref this.count, 0L);
+                lock (this)
+                {
+                    long sum = Interlocked.Exchange(ref this.sum, 0L);
+                    long count = Interlocked.Exchange(ref this.count, 0L);
 
-                return count > 0 ? (double)sum / (double)count : 0.0;
+                    return count > 0 ? (double)sum / (double)count : 0.0;
+                }
             }
         }
     }

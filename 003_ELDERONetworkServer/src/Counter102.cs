@@ -49,8 +49,11 @@ namespace ELDERO.Network.Server
 
         public static void Accumulate(string key, long value)
         {
-            Interlocked.Add(ref counterTable[key].sum, value);
-            Interlocked.Increment(ref counterTable[key].count);
+            lock (counterTable[key])
+            {
+                Interlocked.Add(ref counterTable[key].sum, value);
+                Interlocked.Increment(ref counterTable[key].count);
+            }
         }
 
         public static void Increment(string key)

@@ -115,7 +115,8 @@ namespace ELDERO.Network.Server
         {
             Task.Delay(10).ContinueWith((dummy) =>
             {
-                client.Response(client.Body);
+                if (client.Response(client.Body) == false)
+                    client.Close();
             });
         }
 
@@ -157,7 +158,7 @@ namespace ELDERO.Network.Server
 
         void ParseHeaderValues()
         {
-            headerValues = new Dictionary<string, string>();
+            headerValues = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
             if (!string.IsNullOrEmpty(header))
             {
@@ -185,10 +186,10 @@ namespace ELDERO.Network.Server
                 foreach (var pair in pairs)
                 {
                     var splits = pair.Split(equalSeparator, 2, StringSplitOptions.RemoveEmptyEntries);
-                    var key = splits[0];
+                    var key = Uri.UnescapeDataString(splits[0]);
                     var value = string.Empty;
                     if (splits.Length > 1)
-                        value = splits[1];
+                        value = Uri.UnescapeDataString(splits[1]);
 
                     getValues[key] = value;
                 }
@@ -424,6 +425,7 @@ namespace ELDERO.Network.Server
                 {
                     Counter102.Increment("Exception");
                     Logger102.WriteLine("{0} in {1}", ex, rawUrl);
+                    Close();
                 }
             }
         }
@@ -499,7 +501,7 @@ namespace ELDERO.Network.Server
                     requestUrl = Uri.UnescapeDataString(rawUrl);
                 }
 
-                var contentLengthPtr = header.IndexOf("Content-Length: ");
+                var contentLengthPtr = header.IndexOf("Content-Length: ", StringComparison.OrdinalIgnoreCase);
                 if (contentLengthPtr == -1)
                 {
                     contentLength = 0;
@@ -513,8 +515,7 @@ namespace ELDERO.Network.Server
                     return false;
 
                 var contentLengthString = header.Substring(contentLengthPtr, contentLengthEndPtr - contentLengthPtr);
-                Int32.TryParse(contentLengthString, out contentLength);
-                if (contentLength <= 0 || ((headerLength + contentLength) > buffer.Length))
+                if (Int32.TryParse(contentLengthString, out contentLength) == false || contentLength < 0 || ((headerLength + contentLength) > buffer.Length))
                     return false;
                 headerParsed = true;
                 return true;

@@ -113,7 +113,7 @@ namespace ELDERO.Network.Server
                 clientPool.Enqueue(new HttpClient102(clientBufferSize));
             }
 
-            superAddressList.Add("192");
+            superAddressList.Add("192.168.");
             superAddressList.Add("127.0.0.1");
             superAddressList.Add("203.0.113.46");
             superAddressList.Add("203.0.113.47");

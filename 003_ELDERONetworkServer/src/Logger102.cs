@@ -69,7 +69,7 @@ namespace ELDERO.Network.Server {
         public static void UseDailyLogFile(string folder) {
             dailyLogFolder = folder;
             // Also default prefix to IP address
-            prefix = Dns.GetHostEntry(Dns.GetHostName()).AddressList.FirstOrDefault(ip => ip.AddressFamily == AddressFamily.InterNetwork).ToString();
+            prefix = Dns.GetHostEntry(Dns.GetHostName()).AddressList.FirstOrDefault(ip => ip.AddressFamily == AddressFamily.InterNetwork)?.ToString();
             asyncFlusher = FlushToDailyLogFile;
         }
 

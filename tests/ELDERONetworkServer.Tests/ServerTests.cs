@@ -4,6 +4,7 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Text;
 using System.Threading;
 using ELDERO.Network.Server;
 using Newtonsoft.Json.Linq;
@@ -33,6 +34,7 @@ namespace ELDERONetworkServer.Tests
             Assert.Equal(HttpStatusCode.Unauthorized, s.Get("/welcome.102", "Other:secret").StatusCode);
             Assert.Equal(HttpStatusCode.Unauthorized, s.Get("/welcome.102", "AirComix:secret:x").StatusCode);
             Assert.Contains("allowDownload", s.Get("/welcome.102", "AirComix:secret").Content.ReadAsStringAsync().Result);
+            Assert.StartsWith("HTTP/1.1 200", Support.Raw(s.Port, "/welcome.102", "authorization: Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("AirComix:secret")) + "\r\n"));
         }
 
         [Fact]
@@ -137,6 +139,25 @@ namespace ELDERONetworkServer.Tests
             finally
             {
                 again.Stop();
+            }
+        }
+
+        [Fact]
+        public void RequestBodiesAreReadAndEveryRequestIsAnsweredOrClosed()
+        {
+            var server = new HttpServer102();
+            server.SetResponder(c => { if (c.Body == "fail") throw new InvalidOperationException(); c.Response(c.Body); });
+            var port = Support.FreePort();
+            Assert.True(server.Start(port));
+            try
+            {
+                Assert.Equal("HTTP/1.1 200 Ok\r\n\r\nabc", Support.Raw(port, "/", "content-length: 3\r\n", "abc"));
+                Assert.Equal("HTTP/1.1 200 Ok\r\n\r\n", Support.Raw(port, "/", "Content-Length: 0\r\n"));
+                Assert.Equal("", Support.Raw(port, "/", "Content-Length: 4\r\n", "fail"));
+            }
+            finally
+            {
+                server.Stop();
             }
         }
 

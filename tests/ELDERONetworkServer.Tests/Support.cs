@@ -86,11 +86,12 @@ namespace ELDERONetworkServer.Tests
             return root;
         }
 
-        public static string Raw(int port, string path)
+        // A GET with the header lines and body given, read until the server closes the connection.
+        public static string Raw(int port, string path, string headers = "", string body = "")
         {
-            using var client = new TcpClient("127.0.0.1", port);
+            using var client = new TcpClient("127.0.0.1", port) { ReceiveTimeout = 10000 };
             var stream = client.GetStream();
-            stream.Write(Encoding.ASCII.GetBytes($"GET {path} HTTP/1.1\r\nHost: x\r\n\r\n"));
+            stream.Write(Encoding.ASCII.GetBytes($"GET {path} HTTP/1.1\r\nHost: x\r\n{headers}\r\n{body}"));
             return new StreamReader(stream).ReadToEnd();
         }
 
@@ -131,6 +132,8 @@ namespace ELDERONetworkServer.Tests
 
         public Running(string settings = null)
         {
+            // Start registers the PIN with the service; were it not there, the server would drop its PIN from the settings file.
+            Support.StartPinService();
             Support.UseNewConfig(settings);
             Server = new AirComixServer();
             Server.Port = Port;
