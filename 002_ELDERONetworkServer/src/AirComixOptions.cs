@@ -37,7 +37,7 @@ namespace ELDERO.Network.Server
             AirComixOptions options = null;
 			if(File.Exists(FilePath)){
 				string content = File.ReadAllText(FilePath); 
-				options = JsonConvert.DeserializeObject<AirComixOptions>(content);
+				options = JsonConvert.DeserializeObject<AirComixOptions>(content) ?? new AirComixOptions();
 			}else{
 				options = new AirComixOptions();
 			}

@@ -207,18 +207,21 @@ namespace ELDERO.Network.Server
 		{
 			get
 			{
-				if (rootNameList == null)
+				// Filled aside and stored whole, so a request on another thread never sees a part-filled list.
+				var names = rootNameList;
+				if (names == null)
 				{
-					rootNameList = new List<string>();
+					names = new List<string>();
 					var folders = new List<string>(SharedFolders);
 					foreach (var path in folders)
 					{
 						var lastPath = GetLastPathComponent(path);
-						rootNameList.Add(lastPath);
+						names.Add(lastPath);
 					}
+					rootNameList = names;
 				}
 
-				return rootNameList;
+				return names;
 			}
 		}
 
@@ -696,10 +699,10 @@ namespace ELDERO.Network.Server
 					}
 
 					if (IsImageFile(filePath)){
-						using (var ms = new MemoryStream((int)entry.Size)){
-							entry.WriteTo(ms);
-							return Image.FromStream(ms);
-						}
+						// Left open: an image reads its stream for as long as the image is used.
+						var ms = new MemoryStream((int)entry.Size);
+						entry.WriteTo(ms);
+						return Image.FromStream(ms);
 					}
 				}
 
@@ -712,11 +715,9 @@ namespace ELDERO.Network.Server
 					var filePath = entry.Key;
 					if (IsImageFile(filePath))
 					{
-						using (var ms = new MemoryStream((int)entry.Size))
-						{
-							entry.WriteTo(ms);
-							return Image.FromStream(ms);
-						}
+						var ms = new MemoryStream((int)entry.Size);
+						entry.WriteTo(ms);
+						return Image.FromStream(ms);
 					}
 				}
 			}
