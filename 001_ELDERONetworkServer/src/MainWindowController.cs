@@ -204,7 +204,7 @@ namespace ELDERO.Network.Server
 			// unchanged.
 			if(dlg.RunModal() == 1)
 			{
-				var folder = dlg.DirectoryUrl.Path;
+				var folder = dlg.Url.Path;
 				
 				// Duplicates are rejected here, before touching either list, so the two lists stay
 				// the same length.

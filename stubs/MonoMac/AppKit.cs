@@ -265,15 +265,18 @@ namespace MonoMac.AppKit
 		public bool CanChooseFiles { get; set; }
 		public bool CanChooseDirectories { get; set; }
 		public bool AllowsMultipleSelection { get; set; }
+		public NSUrl Url { get; private set; }
 		public NSUrl DirectoryUrl { get; private set; }
 
-		// The chosen folder is the next input line; an empty one cancels.
+		// The chosen folder is the next input line; an empty one cancels. As in Cocoa, Url is the
+		// chosen item and DirectoryUrl the folder the panel shows, which holds it.
 		public int RunModal ()
 		{
 			Console.WriteLine ("Choose a folder:");
 			var path = Console.ReadLine ();
 			if (string.IsNullOrEmpty (path)) return 0;
-			DirectoryUrl = new NSUrl (path);
+			Url = new NSUrl (path);
+			DirectoryUrl = new NSUrl (Path.GetDirectoryName (path));
 			return 1;
 		}
 	}
