@@ -187,9 +187,9 @@ namespace ELDERONetworkServer.Tests
         {
             using var app = new App();
             var shown = app.Send("button: OK -> OKButtonClicked:", "StatusButtonClicked:");
-            // The fields fill in after the remote address comes: an empty line prints them again.
-            Support.Until(() => (shown = app.Send("button: OK -> OKButtonClicked:", "")).Contains("remoteIP: 127.0.0.1"));
-            Assert.Contains("localIP: 127.0.0.1\n", shown);
+            // The fields fill in after the remote address comes, the last one last: an empty line prints them again.
+            Support.Until(() => (shown = app.Send("button: OK -> OKButtonClicked:", "")).Contains("bytesPerHour: 0.00M"));
+            Assert.Contains("localIP: 127.0.0.1\nremoteIP: 127.0.0.1\n", shown);
             Assert.Contains("started: Not yet\nage: 0.00 Hours\ntotalPages: 0 Pages\npagePerHour: 0.00 Pages\ntotalBytes: 0.00M\nbytesPerHour: 0.00M", shown);
             app.Send("== MainWindow ==", "OKButtonClicked:");
             app.Send("allowDownload: Allow download [Off]", "AllowDownloadChanged:");
