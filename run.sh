@@ -7,5 +7,5 @@ dotnet build ELDERONetworkServer.slnx
 unshare -n sh -c 'ip link set lo up
 dotnet stubs/PinService/bin/Debug/net10.0/PinService.dll 8089 &
 sleep 1
-PIN_SERVICE_URL=http://127.0.0.1:8089 dotnet 001_ELDERONetworkServer/bin/Debug/net10.0/ELDERONetworkServer.dll
+PIN_SERVICE_URL=http://127.0.0.1:8089 dotnet ELDERONetworkServer/bin/Debug/net10.0/ELDERONetworkServer.dll
 kill $!'

@@ -1,5 +1,5 @@
 // Stand-in for MonoMac.AppKit (Cocoa for Mono, macOS only): just the types and members that
-// 001_ELDERONetworkServer calls. It plays Cocoa's part on a terminal: windows load from
+// ELDERONetworkServer calls. It plays Cocoa's part on a terminal: windows load from
 // <nibName>.xib beside the program, standard input gives commands a line each, and each window
 // is printed after a command acts on it (the README lists the commands).
 using System;

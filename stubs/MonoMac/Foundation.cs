@@ -1,5 +1,5 @@
 // Stand-in for MonoMac.Foundation (Cocoa for Mono, macOS only): just the types and members that
-// 001_ELDERONetworkServer calls.
+// ELDERONetworkServer calls.
 using System;
 
 namespace MonoMac.Foundation

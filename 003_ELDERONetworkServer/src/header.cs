@@ -1,6 +1,0 @@
-using System.Collections.Concurrent;
-using System.Net.Sockets;
-
-namespace ELDERO.Network.Server
-{
-}
