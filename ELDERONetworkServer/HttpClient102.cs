@@ -24,7 +24,7 @@ namespace ELDERO.Network.Server
         static byte[] response200;
         static int response200Length;
         static byte[] crlf2bytes;
-        static string[] httpHeaderSeparotor;
+        static string[] httpHeaderSeparator;
         static char[] equalSeparator;
         static char[] crlfSeparator;
         static char[] ampSeparator;
@@ -56,7 +56,7 @@ namespace ELDERO.Network.Server
             responseTable = new Dictionary<int, byte[]>();
 
             crlf2bytes = new byte[] { 0x0d, 0x0a, 0x0d, 0x0a };
-            httpHeaderSeparotor = new string[] { ": " };
+            httpHeaderSeparator = new string[] { ": " };
             equalSeparator = new char[] { '=' };
             crlfSeparator = new char[] { '\r', '\n' };
             ampSeparator = new char[] { '&' };
@@ -165,7 +165,7 @@ namespace ELDERO.Network.Server
                 var pairs = header.Split(crlfSeparator, StringSplitOptions.RemoveEmptyEntries);
                 foreach (var pair in pairs)
                 {
-                    var splits = pair.Split(httpHeaderSeparotor, 2, StringSplitOptions.RemoveEmptyEntries);
+                    var splits = pair.Split(httpHeaderSeparator, 2, StringSplitOptions.RemoveEmptyEntries);
                     var key = splits[0];
                     var value = string.Empty;
                     if (splits.Length > 1)
@@ -343,11 +343,11 @@ namespace ELDERO.Network.Server
 
         public void BeginReceiveHeader()
         {
-            var yes = true;
+            var pending = true;
             args.SetBuffer(receivedBytes, 8192 - receivedBytes);
             try
             {
-                yes = this.socket.ReceiveAsync(args);
+                pending = this.socket.ReceiveAsync(args);
             }
             catch (Exception)
             {
@@ -355,18 +355,18 @@ namespace ELDERO.Network.Server
             }
             finally
             {
-                if (yes == false)
+                if (pending == false)
                     OnReceive(this.args);
             }
         }
 
         void BeginReceiveBody()
         {
-            var yes = true;
+            var pending = true;
             args.SetBuffer(receivedBytes, (headerLength + contentLength) - receivedBytes);
             try
             {
-                yes = this.socket.ReceiveAsync(args);
+                pending = this.socket.ReceiveAsync(args);
             }
             catch (Exception)
             {
@@ -374,7 +374,7 @@ namespace ELDERO.Network.Server
             }
             finally
             {
-                if (yes == false)
+                if (pending == false)
                     OnReceive(this.args);
             }
         }
@@ -556,13 +556,13 @@ namespace ELDERO.Network.Server
 
         public bool ResponseRawBytes(byte[] bytes)
         {
-            var yes = true;
+            var pending = true;
             try
             {
                 responseLength = bytes.Length;
                 Buffer.BlockCopy(bytes, 0, this.buffer, 0, responseLength);
                 args.SetBuffer(0, this.responseLength);
-                yes = this.socket.SendAsync(this.args);
+                pending = this.socket.SendAsync(this.args);
                 return true;
             }
             catch (Exception)
@@ -572,20 +572,20 @@ namespace ELDERO.Network.Server
             finally
             {
                 responseTime = watch.ElapsedMilliseconds;
-                if (yes == false)
+                if (pending == false)
                     this.OnSend(this.args);
             }
         }
 
         public bool Response(string text)
         {
-            var yes = true;
+            var pending = true;
             try
             {
                 Buffer.BlockCopy(response200, 0, this.buffer, 0, response200Length);
                 responseLength = response200Length + Encoding.UTF8.GetBytes(text, 0, text.Length, this.buffer, response200Length);
                 args.SetBuffer(0, this.responseLength);
-                yes = this.socket.SendAsync(this.args);
+                pending = this.socket.SendAsync(this.args);
                 return true;
             }
             catch (Exception)
@@ -595,14 +595,14 @@ namespace ELDERO.Network.Server
             finally
             {
                 responseTime = watch.ElapsedMilliseconds;
-                if (yes == false)
+                if (pending == false)
                     this.OnSend(this.args);
             }
         }
 
         public bool ResponseBinary(byte[] binary)
         {
-            var ret = true;
+            var pending = true;
             try
             {
                 var head = string.Format("HTTP/1.1 200 Ok\r\n" +
@@ -618,7 +618,7 @@ namespace ELDERO.Network.Server
                 Buffer.BlockCopy(headBytes, 0, this.buffer, 0, headBytes.Length);
                 Buffer.BlockCopy(binary, 0, this.buffer, headBytes.Length, binary.Length);
                 args.SetBuffer(0, this.responseLength);
-                ret = this.socket.SendAsync(this.args);
+                pending = this.socket.SendAsync(this.args);
                 return true;
             }
             catch (Exception)
@@ -628,7 +628,7 @@ namespace ELDERO.Network.Server
             finally
             {
                 responseTime = watch.ElapsedMilliseconds;
-                if (ret == false)
+                if (pending == false)
                     this.OnSend(this.args);
             }
         }
@@ -645,10 +645,10 @@ namespace ELDERO.Network.Server
                 if (this.sentBytes < this.responseLength)
                 {
                     e.SetBuffer(this.sentBytes, this.responseLength - this.sentBytes);
-                    var yes = true;
+                    var pending = true;
                     try
                     {
-                        yes = this.socket.SendAsync(e);
+                        pending = this.socket.SendAsync(e);
                     }
                     catch (Exception)
                     {
@@ -656,7 +656,7 @@ namespace ELDERO.Network.Server
                     }
                     finally
                     {
-                        if (yes == false)
+                        if (pending == false)
                             OnSend(e);
                     }
                 }

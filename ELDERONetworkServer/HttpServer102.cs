@@ -273,10 +273,10 @@ namespace ELDERO.Network.Server
                 acceptEventArg.AcceptSocket = null;
             }
 
-            var yes = true;
+            var pending = true;
             try
             {
-                yes = this.listenSocket.AcceptAsync(acceptEventArg);
+                pending = this.listenSocket.AcceptAsync(acceptEventArg);
             }
             catch (Exception ex)
             {
@@ -284,7 +284,7 @@ namespace ELDERO.Network.Server
             }
             finally
             {
-                if (yes == false)
+                if (pending == false)
                     OnAccepted(null, acceptEventArg);
             }
         }
