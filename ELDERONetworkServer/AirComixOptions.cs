@@ -78,7 +78,7 @@ namespace ELDERO.Network.Server
 				pinNumber = -pinNumber;
 				// Negative hashes are shifted above the positive range so they cannot collide with
 				// the positive results.
-				pinNumber += 2147483647;
+				pinNumber += int.MaxValue;
 			}
 
 			pinNumber += 1111111111;

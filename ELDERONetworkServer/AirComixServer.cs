@@ -90,7 +90,7 @@ namespace ELDERO.Network.Server
 		{
 			get
 			{
-                return Counter102.GetValue("WriteByte") / 1000000.0;
+                return Counter102.GetValue(CounterNames.WriteByte) / 1000000.0;
 			}
 		}
 

@@ -200,24 +200,24 @@ namespace ELDERO.Network.Server
         {
             if (sentBytes > 0)
             {
-                Counter102.Add("WriteByte", sentBytes);
-                Counter102.Increment("Response");
+                Counter102.Add(CounterNames.WriteByte, sentBytes);
+                Counter102.Increment(CounterNames.Response);
             }
 
             if (receivedBytes > 0)
             {
-                Counter102.Add("ReadByte", receivedBytes);
-                Counter102.Increment("Receive");
+                Counter102.Add(CounterNames.ReadByte, receivedBytes);
+                Counter102.Increment(CounterNames.Receive);
             }
 
             // Time
             if (receiveTime > 0)
-                Counter102.Accumulate("ReceiveTime", receiveTime);
+                Counter102.Accumulate(CounterNames.ReceiveTime, receiveTime);
             if (responseTime > 0)
-                Counter102.Accumulate("ResponseTime", responseTime);
+                Counter102.Accumulate(CounterNames.ResponseTime, responseTime);
 
             if (headerParsed)
-                Counter102.Increment("Header");
+                Counter102.Increment(CounterNames.Header);
 
             receivedBytes = 0;
             receiveTime = 0;
@@ -235,7 +235,7 @@ namespace ELDERO.Network.Server
             getValues = null;
             headerValues = null;
             queryString = null;
-            Counter102.Accumulate("RecycleTime", watch.ElapsedMilliseconds);
+            Counter102.Accumulate(CounterNames.RecycleTime, watch.ElapsedMilliseconds);
         }
 
         public int ReceivedBytes
@@ -423,7 +423,7 @@ namespace ELDERO.Network.Server
                 }
                 catch (Exception ex)
                 {
-                    Counter102.Increment("Exception");
+                    Counter102.Increment(CounterNames.Exception);
                     Logger102.WriteLine("{0} in {1}", ex, rawUrl);
                     Close();
                 }

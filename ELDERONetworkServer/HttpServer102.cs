@@ -140,20 +140,20 @@ namespace ELDERO.Network.Server
                 {
                     await Task.Delay(50);
 
-                    Counter102.Increment("HelperLoop");
+                    Counter102.Increment(CounterNames.HelperLoop);
 
                     KillZombies();
                     KillSleepers();
 
-                    Counter102.Set("ClientPool", clientPool.Count);
-                    Counter102.Set("ConnectedClient", connectedClientQueue.Count);
-                    Counter102.Set("TimeoutedClient", timeoutedClientQueue.Count);
+                    Counter102.Set(CounterNames.ClientPool, clientPool.Count);
+                    Counter102.Set(CounterNames.ConnectedClient, connectedClientQueue.Count);
+                    Counter102.Set(CounterNames.TimeoutedClient, timeoutedClientQueue.Count);
 
                     await Logger102.FlushAsync();
                 }
                 catch (Exception ex)
                 {
-                    Counter102.Increment("Exception");
+                    Counter102.Increment(CounterNames.Exception);
                     Logger102.WriteException(ex);
                 }
             }
@@ -214,7 +214,7 @@ namespace ELDERO.Network.Server
                 }
                 else if (client.ReceiveTimeouted == true)
                 {
-                    Counter102.Increment("Timeout");
+                    Counter102.Increment(CounterNames.Timeout);
                     client.Timeout();
                     timeoutedClientQueue.Enqueue(client);
                 }
@@ -303,7 +303,7 @@ namespace ELDERO.Network.Server
 
         void OnAccepted(object sender, SocketAsyncEventArgs e)
         {
-            Counter102.Increment("Connection");
+            Counter102.Increment(CounterNames.Connection);
 
             var serverSocket = e.AcceptSocket;
             if (e.SocketError != SocketError.Success)
@@ -322,7 +322,7 @@ namespace ELDERO.Network.Server
                 }
                 else
                 {
-                    Counter102.Increment("Kick");
+                    Counter102.Increment(CounterNames.Kick);
                     serverSocket.Close();
                     PostAccept(e);
                     return;
