@@ -598,7 +598,6 @@ namespace ELDERO.Network.Server
 		private byte[] GetImageBytes(HttpClient102 client, string absolutePath)
 		{
             MemoryStream ms = null;
-            MemoryStream newmem = null;
             bool zipped = IsZippedFile(absolutePath);
 			try
 			{
@@ -625,10 +624,6 @@ namespace ELDERO.Network.Server
 			}finally{
 				if(ms!=null){
 					ms.Close();
-				}
-
-				if (newmem != null){
-					newmem.Close();
 				}
 			}
 

@@ -17,7 +17,7 @@ namespace ELDERO.Network.Server
                     long sum = Interlocked.Exchange(ref this.sum, 0L);
                     long count = Interlocked.Exchange(ref this.count, 0L);
 
-                    return count > 0 ? (double)sum / (double)count : 0.0;
+                    return count > 0 ? (double)sum / count : 0.0;
                 }
             }
         }
